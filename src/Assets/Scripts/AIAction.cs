@@ -26,7 +26,16 @@ public enum AIActionType
     EvaluateChainAbility,
     ResolveChainLogic,
     ResolveSetStrikesLogic,
-    InvokeResponse
+    InvokeResponse,
+    PlayOrigin,
+    PlayUpgrade,
+    PlayFlux,
+    PlayGear,
+    PlayAgent,
+    PlayDomain,
+    UseAbility,
+    Strike,
+    Recall
 }
 
 public class AIAction

@@ -29,7 +29,7 @@ public class CombatLogManager : MonoBehaviour
         string currentTurnStr = "---";
         if (TurnManager.Instance != null)
         {
-            if (TurnManager.Instance.currentTurn == TurnManager.PlayerTurn.SetupPhase)
+            if (TurnManager.Instance.currentTurn == TurnManager.PlayerTurn.Setup)
             {
                 currentTurnStr = "SETUP";
             }

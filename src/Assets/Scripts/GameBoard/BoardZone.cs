@@ -208,7 +208,7 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
                         }
 
                         // Pass false to keep it face-up during transit to discard pile!
-                        draggable.AnimateToZone(this, 0.25f, forceFaceDown: false);
+                        draggable.AnimateToZone(this, 0.25f, flipToFaceUp: false);
                         droppedCard.ResetCardState();
 
                         // When retiring Vanguard/Rearguard, face-up descendants immediately join the discard pile!
@@ -219,7 +219,7 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
                                 DraggableCard childDraggable = child.GetComponent<DraggableCard>();
                                 if (childDraggable != null && childDraggable.gameObject != draggable.gameObject)
                                 {
-                                    childDraggable.AnimateToZone(this, 0.25f, forceFaceDown: false);
+                                    childDraggable.AnimateToZone(this, 0.25f, flipToFaceUp: false);
                                 }
                             }
                         }
@@ -594,12 +594,12 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
                         DraggableCard exD = existing.GetComponent<DraggableCard>();
                         if (exD != null && existingDiscard != null)
                         {
-                            exD.AnimateToZone(existingDiscard, 0.25f, forceFaceDown: false);
+                            exD.AnimateToZone(existingDiscard, 0.25f, flipToFaceUp: false);
                         }
                     }
 
                     // Move Domain Card to Domain Zone, face DOWN!
-                    commandCard.AnimateToZone(domainZone, 0.3f, forceFaceDown: true);
+                    commandCard.AnimateToZone(domainZone, 0.3f, flipToFaceUp: true);
                 }
             }
             else
@@ -615,7 +615,7 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
                 if (ownDiscard != null)
                 {
                     // Keep it face-up while flying to discard pile!
-                    commandCard.AnimateToZone(ownDiscard, 0.3f, forceFaceDown: false);
+                    commandCard.AnimateToZone(ownDiscard, 0.3f, flipToFaceUp: false);
                 }
             }
         }

@@ -282,7 +282,7 @@ public class OpponentAI : MonoBehaviour
                     {
                         BoardZone domainDiscardZone = existingDomain.isOpponentCard ? GameController.Instance.opponentDiscardZone : GameController.Instance.playerDiscardZone;
                         DraggableCard dDrag = existingDomain.GetComponent<DraggableCard>();
-                        if (dDrag != null && domainDiscardZone != null) dDrag.AnimateToZone(domainDiscardZone, 0.25f, overrideFaceState: false);
+                        if (dDrag != null && domainDiscardZone != null) dDrag.AnimateToZone(domainDiscardZone, 0.25f, flipToFaceUp: false);
                     }
                 }
 
@@ -344,12 +344,12 @@ public class OpponentAI : MonoBehaviour
 
                 foreach (var dc in vanguardCards)
                 {
-                    dc.AnimateToZone(candidateZone, 0.4f, overrideFaceState: true);
+                    dc.AnimateToZone(candidateZone, 0.4f, flipToFaceUp: true);
                 }
 
                 foreach (var dc in candidateCards)
                 {
-                    dc.AnimateToZone(currentZone, 0.4f, overrideFaceState: true);
+                    dc.AnimateToZone(currentZone, 0.4f, flipToFaceUp: true);
                 }
 
                 StartCoroutine(TuckRecallAttachmentsRoutine(currentZone, action.TargetCard));
@@ -371,7 +371,7 @@ public class OpponentAI : MonoBehaviour
         if (drag != null)
         {
             bool showFace = zone.zoneType != BoardZone.ZoneType.Discard;
-            drag.AnimateToZone(zone, 0.4f, overrideFaceState: showFace);
+            drag.AnimateToZone(zone, 0.4f, flipToFaceUp: showFace);
         }
     }
 
