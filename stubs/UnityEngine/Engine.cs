@@ -18,6 +18,8 @@ namespace UnityEngine
     {
         private static List<GameObject> objects = new List<GameObject>();
         private static List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        private static List<MonoBehaviour> updatables = new List<MonoBehaviour>();
+        private static List<MonoBehaviour> pendingStart = new List<MonoBehaviour>();
         private static List<Coroutine> coroutines = new List<Coroutine>();
         private static List<Object> destroyQueue = new List<Object>();
         private static List<GameObject> deferred = new List<GameObject>();
@@ -44,6 +46,8 @@ namespace UnityEngine
             }
             objects = new List<GameObject>();
             behaviours = new List<MonoBehaviour>();
+            updatables = new List<MonoBehaviour>();
+            pendingStart = new List<MonoBehaviour>();
             coroutines = new List<Coroutine>();
             destroyQueue = new List<Object>();
             deferred = new List<GameObject>();
@@ -76,9 +80,9 @@ namespace UnityEngine
                 PumpMainQueue();
                 if (input != null) Guard(input);
                 RunStarts();
-                foreach (MonoBehaviour mb in behaviours.ToList())
+                foreach (MonoBehaviour mb in updatables.ToList())
                 {
-                    if (IsLive(mb) && mb.started && mb.enabled) Call(mb, "Update");
+                    if (IsLive(mb) && mb.started && mb.enabled && mb.go.activeInHierarchy) Call(mb, "Update");
                 }
                 RunStarts();
                 foreach (Coroutine c in coroutines.ToList())
@@ -182,22 +186,37 @@ namespace UnityEngine
         internal static void OnComponentAdded(Component c)
         {
             if (!(c is MonoBehaviour mb)) return;
-            behaviours.Add(mb);
+            Track(mb);
             if (deferDepth == 0 && c.go.activeInHierarchy) Activate(mb);
+        }
+
+        private static void Track(MonoBehaviour mb)
+        {
+            behaviours.Add(mb);
+            if (FindMessage(mb.GetType(), "Update") != null) updatables.Add(mb);
+        }
+
+        private static void Awake(MonoBehaviour mb)
+        {
+            mb.awoken = true;
+            pendingStart.Add(mb);
+            Call(mb, "Awake");
         }
 
         private static void Activate(MonoBehaviour mb)
         {
-            if (!mb.awoken)
-            {
-                mb.awoken = true;
-                Call(mb, "Awake");
-            }
+            if (!mb.awoken) Awake(mb);
             if (IsLive(mb) && mb.enabled && !mb.enableCalled && mb.go.activeInHierarchy)
             {
                 mb.enableCalled = true;
                 Call(mb, "OnEnable");
             }
+        }
+
+        private static void Untrack(MonoBehaviour mb)
+        {
+            behaviours.Remove(mb);
+            updatables.Remove(mb);
         }
 
         private static void Deactivate(MonoBehaviour mb)
@@ -261,11 +280,7 @@ namespace UnityEngine
                 if (go.destroyed || !go.activeInHierarchy) continue;
                 foreach (MonoBehaviour mb in go.components.OfType<MonoBehaviour>().ToList())
                 {
-                    if (!mb.destroyed && !mb.awoken && go.activeInHierarchy)
-                    {
-                        mb.awoken = true;
-                        Call(mb, "Awake");
-                    }
+                    if (!mb.destroyed && !mb.awoken && go.activeInHierarchy) Awake(mb);
                 }
             }
             foreach (GameObject go in created)
@@ -284,9 +299,10 @@ namespace UnityEngine
             while (any)
             {
                 any = false;
-                foreach (MonoBehaviour mb in behaviours.ToList())
+                pendingStart.RemoveAll(mb => mb.started || !IsLive(mb));
+                foreach (MonoBehaviour mb in pendingStart.ToList())
                 {
-                    if (!mb.started && mb.awoken && IsLive(mb) && mb.enabled && mb.go.activeInHierarchy)
+                    if (!mb.started && IsLive(mb) && mb.enabled && mb.go.activeInHierarchy)
                     {
                         mb.started = true;
                         any = true;
@@ -342,7 +358,7 @@ namespace UnityEngine
             {
                 g.destroyed = true;
                 foreach (Component c in g.components) c.destroyed = true;
-                foreach (MonoBehaviour mb in g.components.OfType<MonoBehaviour>()) behaviours.Remove(mb);
+                foreach (MonoBehaviour mb in g.components.OfType<MonoBehaviour>()) Untrack(mb);
             }
             objects.RemoveAll(o => o.destroyed);
         }
@@ -355,7 +371,7 @@ namespace UnityEngine
                 Deactivate(mb);
                 if (mb.awoken) Call(mb, "OnDestroy");
                 StopAllCoroutines(mb);
-                behaviours.Remove(mb);
+                Untrack(mb);
             }
             c.go.components.Remove(c);
             c.destroyed = true;
@@ -420,7 +436,7 @@ namespace UnityEngine
                 Component cc = (Component)Activator.CreateInstance(c.GetType(), true);
                 cc.go = copy;
                 copy.components.Add(cc);
-                if (cc is MonoBehaviour mb) behaviours.Add(mb);
+                if (cc is MonoBehaviour mb) Track(mb);
                 map[c] = cc;
             }
             foreach (Transform child in source.rect.children)
