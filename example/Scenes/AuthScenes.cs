@@ -37,6 +37,7 @@ public static class AuthScenes
         Kit.Button("BackButton", ui.choosePasswordPanel.transform, "BACK", ui.OnClick_Back);
 
         ui.chooseDisplayNamePanel = Kit.Node("DisplayNamePanel", root);
+        ui.emailSentText = Kit.Text("EmailSentText", ui.chooseDisplayNamePanel.transform);
         ui.displayNameInput = Kit.Input("DisplayNameInput", ui.chooseDisplayNamePanel.transform);
         Kit.Button("ConfirmButton", ui.chooseDisplayNamePanel.transform, "CONFIRM", ui.OnClick_ConfirmDisplayName);
 

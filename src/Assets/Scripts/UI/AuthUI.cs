@@ -507,6 +507,7 @@ public class AuthUI : MonoBehaviour
         if (saveSuccess)
         {
             SetStatus("Success!");
+            AuthManager.Instance.bypassAutoLogin = false;
             SceneTracker.LoadScene("Title"); 
         }
         else
