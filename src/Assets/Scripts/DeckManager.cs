@@ -760,6 +760,35 @@ public class DeckManager : MonoBehaviour
 
     public void OnClick_DeleteDeck()
     {
+        if (selectedDeck != null) StartCoroutine(DeleteDeckRoutine(selectedDeck.deck_id));
+    }
+
+    private IEnumerator DeleteDeckRoutine(int deckId)
+    {
+        var tokenTask = AuthManager.Instance.user.TokenAsync(false);
+        yield return new WaitUntil(() => tokenTask.IsCompleted);
+        string token = tokenTask.Result;
+
+        string url = "https://api.cardgame.example/api/delete-deck";
+        string jsonPayload = $"{{\"deckId\":{deckId}}}";
+
+        using (UnityWebRequest www = new UnityWebRequest(url, "POST"))
+        {
+            byte[] bodyRaw = Encoding.UTF8.GetBytes(jsonPayload);
+            www.uploadHandler = new UploadHandlerRaw(bodyRaw);
+            www.downloadHandler = new DownloadHandlerBuffer();
+            www.SetRequestHeader("Content-Type", "application/json");
+            www.SetRequestHeader("Authorization", "Bearer " + token);
+
+            yield return www.SendWebRequest();
+
+            if (www.result == UnityWebRequest.Result.Success)
+            {
+                playerDecks.RemoveAll(d => d.deck_id == deckId);
+                selectedDeck = null;
+                PopulateHubUI();
+            }
+        }
     }
 
     public void OnClick_SaveDeck()
