@@ -88,8 +88,8 @@ public static class ConditionEvaluator
             case "HAND_SIZE_CHECK":
                 string op = conditionData.Value<string>("operator")?.ToUpper();
                 
-                int playerHandCount = CountRealCardsInZone(GameController.Instance.playerHandZone);
-                int opponentHandCount = CountRealCardsInZone(GameController.Instance.opponentHandZone);
+                int playerHandCount = CountRealCardsInZone(isPlayer ? GameController.Instance.playerHandZone : GameController.Instance.opponentHandZone);
+                int opponentHandCount = CountRealCardsInZone(isPlayer ? GameController.Instance.opponentHandZone : GameController.Instance.playerHandZone);
 
                 if (op == "GREATER_THAN_OPPONENT") return playerHandCount > opponentHandCount;
                 if (op == "LESS_THAN_OPPONENT") return playerHandCount < opponentHandCount;

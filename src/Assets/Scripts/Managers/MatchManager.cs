@@ -219,6 +219,7 @@ public class MatchManager : MonoBehaviour
     // --- STRIKE EXECUTION ---
     public void ExecuteStrike(BoardCard attacker, int strikeIndex)
     {
+        TurnManager.Instance?.EnterCombatPhase();
         StartCoroutine(StrikeRoutine(attacker, strikeIndex));
     }
 
@@ -326,6 +327,13 @@ public class MatchManager : MonoBehaviour
         }
 
         yield return new WaitForSeconds(1f);
+
+        // A knocked-out Rearguard leaves a gap; only a Vanguard is replaced by promotion
+        if (parentZone.zoneType == BoardZone.ZoneType.Rearguard)
+        {
+            GameController.Instance.CheckForRearguardGaps(parentZone.transform);
+            yield break;
+        }
 
         // 3. Promote next friendly Rearguard
         BoardZone[] rearguardZones = defeatedIsPlayer ? GameController.Instance.playerRearguardZones : GameController.Instance.opponentRearguardZones;
