@@ -47,9 +47,9 @@ public static class MatchScene
         match.messagePromptTitleText = Kit.Text("TitleText", prompt.transform);
         match.messagePromptText = Kit.Text("BodyText", prompt.transform);
         match.messagePromptButton1 = Kit.Button("Button1", prompt.transform, "");
-        match.messagePromptButton1Text = match.messagePromptButton1.GetComponentInChildren<TextMeshProUGUI>();
+        match.messagePromptButton1Text = match.messagePromptButton1.GetComponentInChildren<TextMeshProUGUI>(true);
         match.messagePromptButton2 = Kit.Button("Button2", prompt.transform, "");
-        match.messagePromptButton2Text = match.messagePromptButton2.GetComponentInChildren<TextMeshProUGUI>();
+        match.messagePromptButton2Text = match.messagePromptButton2.GetComponentInChildren<TextMeshProUGUI>(true);
         match.escapePanel = Kit.Node("EscapeMenu", canvas);
         match.matchInfoText = Kit.Text("MatchInfoText", match.escapePanel.transform);
         match.backToGameButton = Kit.Button("BackToGameButton", match.escapePanel.transform, "BACK TO GAME");

@@ -59,7 +59,9 @@ public class CombatLogManager : MonoBehaviour
         // Clean up old entries index 0 is oldest
         if (contentContainer.childCount > maxLogEntries)
         {
-            Destroy(contentContainer.GetChild(0).gameObject);
+            Transform oldest = contentContainer.GetChild(0);
+            oldest.SetParent(null); // Destroy waits for the frame's end: leave the count now
+            Destroy(oldest.gameObject);
         }
 
         // Auto-scroll to bottom: Wait until UI update layout rebuilds

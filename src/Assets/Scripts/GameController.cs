@@ -367,6 +367,9 @@ public class GameController : MonoBehaviour
                 }
             }
         }
+
+        // No card left to draw: that deck's side loses
+        if (MatchManager.Instance != null) MatchManager.Instance.TriggerDeckOut(deckZone == playerDeckZone);
     }
 
     public void ShuffleDeck(BoardZone deckZone)
