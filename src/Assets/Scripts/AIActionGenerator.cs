@@ -169,6 +169,9 @@ public static class AIActionGenerator
         int s2Cost = picoData.s2CostPyro + picoData.s2CostTerra + picoData.s2CostVolt + picoData.s2CostBio + picoData.s2CostHydro + picoData.s2CostAether + picoData.s2CostNull;
         int maxCost = Mathf.Max(s1Cost, s2Cost, picoData.recall);
 
+        // Flux of an element a strike still lacks is useful however much other Flux is attached
+        if (IsSpecificFluxNeeded(pico, element)) return true;
+
         int attached = 0;
         BoardZone picoZone = pico.transform.parent?.GetComponent<BoardZone>();
         if (picoZone != null)

@@ -161,7 +161,7 @@ public class OpponentAI : MonoBehaviour
                 if (allAvailableActions.Any(a => a.Type == AIActionType.PlayGear)) hasOtherActions = true;
                 if (allAvailableActions.Any(a => a.Type == AIActionType.UseAbility)) hasOtherActions = true;
 
-                if (hasOtherActions) score = 1;
+                if (hasOtherActions && !aiHasLethal) score = 1;
                 else
                 {
                     score += 500;
