@@ -99,6 +99,8 @@ public class AiTests
         BoardCard origin = Put("SE-001", gc.opponentHandZone);
         BoardCard ripplet = Put("SE-004", gc.playerVanguardZone, false);
         ripplet.currentDamage = lethal ? 30 : 0; // Chain Zap deals 40 to Ripplet (weak to Volt)
+        Put("SE-027", gc.opponentDeckZone);
+        Put("SE-027", gc.playerDeckZone, false);
 
         Engine.Run(() => TurnManager.Instance.BeginTurn(TurnManager.PlayerTurn.Player2));
         TestHost.Do("wait 20");
