@@ -342,6 +342,7 @@ public class MatchTests
     [InlineData("", null, "SE-023", 30, 20)] // Verdant Grove heals each Vanguard
     [InlineData("POISONED", "SE-021", "SE-023", 30, 20)]
     [InlineData("SCORCHED", null, null, 60, 80)] // knocked out: the opponent earns a spark
+    [InlineData("", null, "SE-022", 60, 70)] // the Domain's damage knocks out too
     public void EndOfTurnEffectsApplyToTheTurnPlayersPicos(string statuses, string gear, string domain, int damage, int expected)
     {
         Board();

@@ -436,6 +436,10 @@ public class TurnManager : MonoBehaviour
                             {
                                 CombatLogManager.Instance?.AddLog($"<color=#EF4444><b>DOMAIN EFFECT!</b></color> <color=#F59E0B>{activeDomain.currentCardData.name}</color> deals <color=#EF4444>{val} Damage</color> to <color=#F59E0B>{target.currentCardData.name}</color>.");
                                 target.TakeDamage(val);
+                                if (target.currentDamage >= target.currentCardData.integrity && MatchManager.Instance != null)
+                                {
+                                    yield return StartCoroutine(MatchManager.Instance.HandleKnockoutProtocol(target, target.isOpponentCard));
+                                }
                             }
                             yield return new WaitForSeconds(0.5f);
                         }
