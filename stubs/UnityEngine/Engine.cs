@@ -17,7 +17,6 @@ namespace UnityEngine
     public static class Engine
     {
         private static List<GameObject> objects = new List<GameObject>();
-        private static List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static List<MonoBehaviour> updatables = new List<MonoBehaviour>();
         private static List<MonoBehaviour> pendingStart = new List<MonoBehaviour>();
         private static List<Coroutine> coroutines = new List<Coroutine>();
@@ -45,7 +44,6 @@ namespace UnityEngine
                 foreach (Component c in old.components) c.destroyed = true;
             }
             objects = new List<GameObject>();
-            behaviours = new List<MonoBehaviour>();
             updatables = new List<MonoBehaviour>();
             pendingStart = new List<MonoBehaviour>();
             coroutines = new List<Coroutine>();
@@ -192,7 +190,6 @@ namespace UnityEngine
 
         private static void Track(MonoBehaviour mb)
         {
-            behaviours.Add(mb);
             if (FindMessage(mb.GetType(), "Update") != null) updatables.Add(mb);
         }
 
@@ -215,7 +212,6 @@ namespace UnityEngine
 
         private static void Untrack(MonoBehaviour mb)
         {
-            behaviours.Remove(mb);
             updatables.Remove(mb);
         }
 
