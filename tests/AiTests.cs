@@ -80,8 +80,8 @@ public class AiTests
 
     private static string Offers() => string.Join(", ", AIActionGenerator.GetValidActions().Select(a => $"{a.Type} {a.Card.currentCardData.name}" + (a.TargetCard != null ? " > " + a.TargetCard.currentCardData.name : "") + (a.TargetZone != null ? " > " + a.TargetZone.name : "") + (a.StrikeIndex > 0 ? " " + a.StrikeIndex : "")));
 
-    // Lethal: the strike comes before anything else (the Origin stays in hand) and the poisoned Vanguard is not recalled;
-    // without lethal the poisoned Vanguard is recalled and the Origin played
+    // Lethal: the strike comes before anything else (the Origin stays in hand), the poisoned Vanguard is not recalled
+    // and the opponent's turn waits for the player's promotion; without lethal the poisoned Vanguard is recalled and the Origin played
     [Theory]
     [InlineData(OpponentAI.AIDifficulty.Normal, true)]
     [InlineData(OpponentAI.AIDifficulty.Hard, true)]
@@ -99,6 +99,7 @@ public class AiTests
         BoardCard origin = Put("SE-001", gc.opponentHandZone);
         BoardCard ripplet = Put("SE-004", gc.playerVanguardZone, false);
         ripplet.currentDamage = lethal ? 30 : 0; // Chain Zap deals 40 to Ripplet (weak to Volt)
+        Put("SE-001", gc.playerRearguardZones[0], false);
         Put("SE-027", gc.opponentDeckZone);
         Put("SE-027", gc.playerDeckZone, false);
 
@@ -109,7 +110,12 @@ public class AiTests
         Assert.Equal(!lethal, TestHost.Logged("recalls <color=#F59E0B>Sparkit</color>"));
         Assert.Equal(lethal ? "Sparkit" : "Ripplet", gc.opponentVanguardZone.GetActivePico().currentCardData.name);
         Assert.Equal(lethal ? 1 : 0, MatchManager.Instance.opponentSparks);
-        Assert.Equal(lethal ? "DEFEAT..." : "YOUR TURN", lethal ? MatchManager.Instance.messagePromptTitleText.text : TurnManager.Instance.turnText.text);
+        if (lethal)
+        {
+            Assert.Equal(("VANGUARD KNOCKED OUT", "OPPONENT'S TURN"), (MatchManager.Instance.messagePromptTitleText.text, TurnManager.Instance.turnText.text));
+            TestHost.Do("click Canvas/Board/PlayerRearguards/Rearguard1/#0", "click Canvas/MessagePrompt/Button2", "wait 6");
+        }
+        Assert.Equal("YOUR TURN", TurnManager.Instance.turnText.text);
         TestHost.NoExceptions();
     }
 

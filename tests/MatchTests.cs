@@ -222,9 +222,20 @@ public class MatchTests
         Engine.Run(() => Cards("OpponentDeck").ForEach(c => Object.Destroy(c.gameObject)));
         TestHost.Do($"click {End}", "wait 4", "key escape", "wait 0.2");
         Assert.Equal($"{Prompt}/TitleText: VICTORY!\n{Prompt}/BodyText: DECK OUT!\nOPPONENT HAS NO CARDS LEFT.\n{Prompt}/Button2/Label: OKAY", TestHost.Screen(Prompt));
+        Assert.Equal("OPPONENT'S TURN|TURN 1|DRAW PHASE", Hud); // the turn stops at its draw
         Assert.False(Shown("Canvas/EscapeMenu")); // no menu once the match is over
         TestHost.Do($"click {Prompt}/Button2", "wait 0.2");
         Assert.Equal("Title", Scene);
+
+        // The AI's own draw of two decks it out: the match ends once and the AI plays no more
+        TestHost.Boot("Match", 10);
+        TestHost.Do("wait 12", $"drag {Hand}#2 {Van}", "wait 1", $"click {End}", "wait 6");
+        Engine.Run(() => Cards("OpponentDeck").Skip(1).Concat(Cards("OpponentHand")).ToList().ForEach(c => Object.Destroy(c.gameObject)));
+        Put("SE-011", GC.opponentHandZone);
+        TestHost.Do($"click {End}", "wait 20");
+        Assert.Single(Engine.log, l => l.Contains("MATCH END!"));
+        int end = Engine.log.FindIndex(l => l.Contains("MATCH END!"));
+        Assert.DoesNotContain(Engine.log.Skip(end), l => l.Contains("AI Opponent</color>"));
         TestHost.NoExceptions();
     }
 

@@ -369,7 +369,7 @@ public class GameController : MonoBehaviour
         }
 
         // No card left to draw: that deck's side loses
-        if (MatchManager.Instance != null) MatchManager.Instance.TriggerDeckOut(deckZone == playerDeckZone);
+        if (MatchManager.Instance != null && TurnManager.Instance.currentTurn != TurnManager.PlayerTurn.GameOver) MatchManager.Instance.TriggerDeckOut(deckZone == playerDeckZone);
     }
 
     public void ShuffleDeck(BoardZone deckZone)

@@ -320,6 +320,7 @@ public class TurnManager : MonoBehaviour
         }
 
         yield return new WaitForSeconds(1.5f);
+        if (currentTurn == PlayerTurn.GameOver) yield break; // the draw decked out
         SetPhase(TurnPhase.Main);
 
         if (currentTurn == PlayerTurn.Player2)

@@ -21,7 +21,7 @@ public class OpponentAI : MonoBehaviour
         string oName = MatchManager.Instance != null ? MatchManager.Instance.opponentName : "Opponent";
         int safetyBreaker = 0;
 
-        while (safetyBreaker < 15)
+        while (safetyBreaker < 15 && TurnManager.Instance.currentTurn == TurnManager.PlayerTurn.Player2)
         {
             safetyBreaker++;
             List<AIAction> actions = AIActionGenerator.GetValidActions();
@@ -361,6 +361,7 @@ public class OpponentAI : MonoBehaviour
             case AIActionType.Strike:
                 MatchManager.Instance.ExecuteStrike(action.Card, action.StrikeIndex);
                 yield return new WaitForSeconds(1.5f);
+                yield return new WaitWhile(() => LogicInterpreter.Instance.IsExecuting);
                 break;
         }
     }
