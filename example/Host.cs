@@ -81,6 +81,10 @@ public static class Host
                 GameObject target = Find(rest);
                 if (target == null) return new[] { $"No object at '{rest}'" };
                 return Input(arg1, go => EventSystem.Drag(go, target));
+            case "hover":
+                if (arg1 != null) return Input(arg1, EventSystem.Hover);
+                Engine.Frame(() => EventSystem.Hover(null));
+                return Array.Empty<string>();
             case "key":
                 if (Keyboard.current[arg1] == null) return new[] { $"Unknown key '{arg1}'" };
                 Engine.Frame(() => Keyboard.current[arg1].Press());

@@ -107,6 +107,7 @@ public static class Kit
     public static GameObject CardRigPrefab(Transform prefabs)
     {
         GameObject rig = Node("CardRig", prefabs);
+        rig.AddComponent<CardTilt>();
         CardViews(rig.transform, out _, out _, out _);
         return rig;
     }

@@ -1,4 +1,4 @@
-// J7 card index: the gallery of every card, its type toggles, its five sorts, the viewer and the way back.
+// J7 card index: the gallery of every card, its hover pop-out, its type toggles, its five sorts, the viewer and the way back.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -51,6 +51,19 @@ public class CardIndexTests
         Assert.Null(Host.Find("CardRig(Clone)"));
         Assert.False(Active("Canvas/CardIndex/BackgroundFuzz"));
         Assert.Equal("CardIndex", SceneManager.GetActiveScene().name);
+
+        // Hover pops the slot's card out onto the hover layer; the pointer may move onto the copy, whose click opens the viewer
+        const string Layer = "Canvas/GlobalHoverLayer", Copy = Layer + "/HoverDummy_Slot_SE-001";
+        TestHost.Do($"hover {Grid}/Slot_SE-001", "wait 0.2");
+        Assert.Contains($"{Copy}/PicoCard/nameText: Emberpup", TestHost.Screen(Layer));
+        Assert.DoesNotContain("Emberpup", TestHost.Screen($"{Grid}/Slot_SE-001"));
+        TestHost.Do($"hover {Copy}", $"click {Copy}", "wait 0.2");
+        Assert.Contains("CardRig(Clone)/PicoCard/nameText: Emberpup", TestHost.Screen("CardRig(Clone)"));
+        TestHost.Do("key escape", "wait 0.2");
+        Assert.NotNull(Host.Find(Copy));
+        TestHost.Do("hover", "wait 0.2");
+        Assert.Equal("", TestHost.Screen(Layer));
+        Assert.Contains($"{Grid}/Slot_SE-001/PicoCard/nameText: Emberpup", TestHost.Screen($"{Grid}/Slot_SE-001"));
 
         TestHost.Do("click " + Grid + "/Slot_SE-003/PicoCard", "wait 0.2");
         Assert.Contains("CardRig(Clone)/PicoCard/nameText: Infernox", TestHost.Screen("CardRig(Clone)"));

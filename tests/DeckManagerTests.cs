@@ -1,5 +1,4 @@
-// Deck manager jobs J8 (hub) and J9 (editor) through the example's scene, the editor's rules and Save's checks;
-// also the sign-up, server-call and seed helpers that GameServerTests share.
+// Deck manager jobs J8 (hub) and J9 (editor) through the example's scene, the editor's rules and Save's checks.
 using System;
 using System.Collections.Generic;
 using System.IO;

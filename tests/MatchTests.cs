@@ -142,6 +142,13 @@ public class MatchTests
         TestHost.NoExceptions();
     }
 
+    // Notes the zone frame's scale as the pointer enters the zone, after the zone's own handler
+    class EnterProbe : MonoBehaviour, IPointerEnterHandler
+    {
+        public Vector3 scale;
+        public void OnPointerEnter(PointerEventData eventData) => scale = GetComponent<BoardZone>().frameImage.transform.localScale;
+    }
+
     [Fact]
     public void J12_ThePlayerMovesCardsByDragToTheLegalZones()
     {
@@ -155,7 +162,10 @@ public class MatchTests
         Engine.Frame(() => ExecuteEvents.ExecuteHierarchy(flux.gameObject, data, ExecuteEvents.pointerUpHandler));
         Assert.DoesNotContain(true, Lit());
 
+        EnterProbe probe = Z("PlayerVanguard").gameObject.AddComponent<EnterProbe>();
         TestHost.Do($"drag {Hand}#6 {Rear}3", "wait 1", $"drag {Hand}#2 {Van}", "wait 1", $"drag {Hand}#0 {B}PlayerDiscard", "wait 1");
+        Assert.Equal(Vector3.one * Z("PlayerVanguard").hoverScale, probe.scale); // the legal zone grows as the Flux is dragged over it
+        Assert.Equal(Vector3.one, Z("PlayerVanguard").frameImage.transform.localScale);
         Assert.Equal(new[] { "Emberpup" }, Names("Rearguard1")); // an Origin goes to the lowest free Rearguard
         Assert.Equal(new[] { "Terra Flux", "Tracker Finn" }, Names("PlayerVanguard"));
         Assert.Equal(new[] { "Short Circuit" }, Names("PlayerDiscard"));

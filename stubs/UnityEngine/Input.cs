@@ -1,6 +1,6 @@
 // Stand-in for the Input System package (Keyboard, Mouse and their controls) and for UnityEngine.EventSystems
 // (pointer event data, handler interfaces, ExecuteEvents). The host presses keys and buttons for one frame
-// and sends pointer events to a GameObject in the order Unity's event system uses.
+// and sends pointer events to a GameObject in the order Unity's event system uses, pointer enter and exit included.
 using System;
 using System.Collections.Generic;
 
@@ -151,6 +151,21 @@ namespace UnityEngine.EventSystems
     // The event system: what the host calls to send pointer input to an object, in Unity's order
     public static class EventSystem
     {
+        private static GameObject hovered;
+
+        // The pointer leaves the object it was over and enters `target` (none: only leaves)
+        public static void Hover(GameObject target) => MoveTo(target, new PointerEventData { pointerCurrentRaycast = new RaycastResult { gameObject = target } });
+
+        // Exit up the old object's hierarchy, then enter up the new one's, below the parent both share
+        private static void MoveTo(GameObject target, PointerEventData data)
+        {
+            Transform shared = target != null ? target.transform : null;
+            while (shared != null && !(hovered != null && hovered.transform.IsChildOf(shared))) shared = shared.parent;
+            for (Transform t = hovered != null ? hovered.transform : null; t != null && t != shared; t = t.parent) ExecuteEvents.Execute(t.gameObject, data, ExecuteEvents.pointerExitHandler);
+            hovered = target;
+            for (Transform t = target != null ? target.transform : null; t != null && t != shared; t = t.parent) ExecuteEvents.Execute(t.gameObject, data, ExecuteEvents.pointerEnterHandler);
+        }
+
         public static void Click(GameObject target, PointerEventData.InputButton button)
         {
             (button == PointerEventData.InputButton.Left ? InputSystem.Mouse.current.leftButton : InputSystem.Mouse.current.rightButton).Press();
@@ -171,9 +186,12 @@ namespace UnityEngine.EventSystems
             data.position = InputSystem.Mouse.current.position.ReadValue();
             ExecuteEvents.ExecuteHierarchy(dragged, data, ExecuteEvents.dragHandler);
             data.pointerCurrentRaycast = new RaycastResult { gameObject = dropTarget };
+            MoveTo(dropTarget, data);
             ExecuteEvents.ExecuteHierarchy(dragged, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.ExecuteHierarchy(dropTarget, data, ExecuteEvents.dropHandler);
             ExecuteEvents.ExecuteHierarchy(dragged, data, ExecuteEvents.endDragHandler);
+            data.pointerCurrentRaycast = new RaycastResult();
+            MoveTo(null, data);
         }
     }
 }
