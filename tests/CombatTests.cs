@@ -253,7 +253,7 @@ public class CombatTests
     [InlineData("OR1=SE-008 OR2=SE-004", 55, 0, 0, "OV Mossling -0; OR1 Ripplet -0; PH & OX 1 & sparks 1-0", "")]
     [InlineData("OR1=SE-008 OR2=SE-004", 0, 55, 0, "OV Sparkit -40; OR1 Ripplet -0; PH & OX 1 & sparks 1-0", "")]
     [InlineData("", 55, 0, 0, "sparks 1-0", "TOTAL WIPEOUT! OPPONENT HAS NO REARGUARDS.")]
-    [InlineData("OR1=SE-008", 55, 0, 4, "sparks 5-0", "YOU REACHED 5 SPARKS!")]
+    [InlineData("OR1=SE-008", 55, 45, 4, "OR1 Mossling -65 & sparks 5-0", "YOU REACHED 5 SPARKS!")]
     public void KnockoutsDiscardEarnSparksPromoteOrEndTheMatch(string rearguards, int vanguardDamage, int rearguardDamage, int sparks, string expected, string gameOver)
     {
         Boot();
@@ -263,10 +263,18 @@ public class CombatTests
             MatchManager.Instance.playerSparks = sparks;
             cards["OV"].currentDamage = vanguardDamage;
             if (cards.ContainsKey("OR1")) cards["OR1"].currentDamage = rearguardDamage;
+            if (cards.ContainsKey("OR1") && gameOver != "") cards["OR1"].activeStatuses.Add("SCORCHED");
         });
         TestHost.Do("rclick " + Path(cards["PV"].transform), "click Canvas/BoardCard(Clone)/PicoCard/strike1Button", "wait 6");
         Shows(expected);
         Assert.Equal(gameOver == "" ? "" : $"TitleText: VICTORY!|BodyText: {gameOver}|Button2/Label: OKAY", TestHost.Screen("Canvas/MessagePrompt").Replace("Canvas/MessagePrompt/", "").Replace("\n", "|"));
+        if (gameOver != "")
+        {
+            // the winning strike ends no turn: no between-turns scorch, knockout or second game over behind VICTORY!
+            Assert.Contains("TurnText: YOUR TURN", TestHost.Screen("Canvas/Hud"));
+            Assert.Single(Engine.log, l => l.Contains("MATCH END!"));
+            Assert.False(TestHost.Logged("SCORCH"));
+        }
         TestHost.NoExceptions();
     }
 

@@ -619,7 +619,7 @@ public class BoardCard : MonoBehaviour, IPointerClickHandler
         }
 
         yield return new WaitForSeconds(0.5f);
-        if (TurnManager.Instance != null)
+        if (TurnManager.Instance != null && TurnManager.Instance.currentTurn == TurnManager.PlayerTurn.Player1)
         {
             TurnManager.Instance.EndTurn();
         }
