@@ -71,7 +71,8 @@ public static class Host
         switch (parts[0])
         {
             case "wait":
-                Wait(float.Parse(arg1, CultureInfo.InvariantCulture));
+                if (!float.TryParse(arg1, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)) return new[] { $"Bad duration '{arg1}'" };
+                Wait(seconds);
                 return Array.Empty<string>();
             case "click":
             case "rclick":
@@ -86,7 +87,7 @@ public static class Host
                 Engine.Frame(() => EventSystem.Hover(null));
                 return Array.Empty<string>();
             case "key":
-                if (Keyboard.current[arg1] == null) return new[] { $"Unknown key '{arg1}'" };
+                if (arg1 == null || Keyboard.current[arg1] == null) return new[] { $"Unknown key '{arg1}'" };
                 Engine.Frame(() => Keyboard.current[arg1].Press());
                 return Array.Empty<string>();
             case "type":

@@ -257,6 +257,7 @@ public class MatchTests
         Dictionary<string, int> before = AIBoardEvaluator.EvaluateBoardDetailed();
         Assert.Contains(Mathf.Abs(before.Values.Sum()).ToString("N0") + "</color>", TestHost.Screen("Canvas/HeuristicScore"));
         Assert.Equal(before.Count(kv => kv.Value != 0), Host.Find("Canvas/HeuristicsLog/ScrollView/Content").transform.childCount);
+        Assert.Same(HeuristicsUIManager.Instance.heuristicsLogContent, HeuristicsUIManager.Instance.heuristicsLogScrollView.content);
         TestHost.Do($"drag {Hand}#6 {Rear}1", "wait 1");
         int total = AIBoardEvaluator.EvaluateBoardDetailed().Values.Sum();
         Assert.NotEqual(before.Values.Sum(), total);
@@ -272,6 +273,7 @@ public class MatchTests
         Play();
         TestHost.Do($"click {End}", "wait 1");
         Transform content = Host.Find("Canvas/CombatLog/Content").transform;
+        Assert.Same(content, CombatLogManager.Instance.scrollRect.content);
         string Entry(int i) => content.GetChild(i).GetComponent<TMPro.TMP_Text>().text;
         var tags = Enumerable.Range(0, content.childCount).Select(i => Regex.Match(Entry(i), @"^<color=#9CA3AF>\[\d\d:\d\d:\d\d\] \[(\w+)\]</color> ").Groups[1].Value);
         Assert.Equal(new[] { "SETUP", "PT1", "OT1" }, tags.Distinct());

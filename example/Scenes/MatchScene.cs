@@ -76,7 +76,7 @@ public static class MatchScene
 
         CombatLogManager combatLog = Kit.Add<CombatLogManager>("CombatLogManager", managers);
         combatLog.scrollRect = Kit.Add<ScrollRect>("CombatLog", canvas);
-        combatLog.contentContainer = Kit.Node("Content", combatLog.scrollRect.transform).transform;
+        combatLog.contentContainer = combatLog.scrollRect.content = (RectTransform)Kit.Node("Content", combatLog.scrollRect.transform).transform;
         combatLog.logEntryPrefab = TextPrefab("LogEntry", prefabs);
 
         HeuristicsUIManager heuristics = Kit.Add<HeuristicsUIManager>("HeuristicsUIManager", managers);
@@ -84,7 +84,7 @@ public static class MatchScene
         heuristics.heuristicScoreText = Kit.Text("ScoreText", heuristics.heuristicScorePanel.transform);
         heuristics.heuristicsLogPanel = Kit.Node("HeuristicsLog", canvas);
         heuristics.heuristicsLogScrollView = Kit.Add<ScrollRect>("ScrollView", heuristics.heuristicsLogPanel.transform);
-        heuristics.heuristicsLogContent = Kit.Node("Content", heuristics.heuristicsLogScrollView.transform).transform;
+        heuristics.heuristicsLogContent = heuristics.heuristicsLogScrollView.content = (RectTransform)Kit.Node("Content", heuristics.heuristicsLogScrollView.transform).transform;
         heuristics.heuristicsLogEntryPrefab = TextPrefab("HeuristicEntry", prefabs);
     }
 
