@@ -1,8 +1,10 @@
 // J7 card index: the gallery of every card, its hover pop-out, its type toggles, its five sorts, the viewer and the way back.
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 public class CardIndexTests
@@ -86,12 +88,36 @@ public class CardIndexTests
     [InlineData("FluxToggle", "24-28")]
     public void EachTypeToggleHidesAndShowsItsCards(string toggle, string its)
     {
+        // The first card is popped out by the pointer when its toggle hides it, and comes back with its view
+        string popped = $"{Grid}/{Slots(its)[0]}";
         TestHost.Boot("CardIndex");
-        TestHost.Do("wait 1", $"toggle Canvas/CardIndex/Filters/{toggle} off");
+        TestHost.Do("wait 1", $"hover {popped}", "wait 0.2", $"toggle Canvas/CardIndex/Filters/{toggle} off", "wait 0.2");
         Assert.Equal(Slots("1-28").Except(Slots(its)), VisibleSlots());
+        Assert.Equal("", TestHost.Screen("Canvas/GlobalHoverLayer"));
         TestHost.Do($"toggle Canvas/CardIndex/Filters/{toggle} on");
         Assert.Equal(Slots("1-28"), VisibleSlots());
+        Assert.Contains("/nameText: ", TestHost.Screen(popped));
         TestHost.NoExceptions();
+    }
+
+    // A view set up again for a card whose art is not found shows no art rather than the previous card's released one
+    [Theory]
+    [InlineData("SE-001")]
+    [InlineData("SE-021")]
+    public void AViewSetUpAgainDropsThePreviousCardsArt(string id)
+    {
+        TestHost.Boot("CardIndex");
+        TestHost.Do("wait 1");
+        GameObject slot = Host.Find($"{Grid}/Slot_{id}");
+        CardUI pico = slot.GetComponentInChildren<CardUI>();
+        CommandCardUI command = slot.GetComponentInChildren<CommandCardUI>();
+        Image art = pico != null ? pico.cardArtImage : command.cardArtImage;
+        Assert.NotNull(art.sprite);
+        CardData artless = JsonConvert.DeserializeObject<CardData>(JsonConvert.SerializeObject(CardDatabase.Instance.GetCardById(id)));
+        artless.name = "Unpainted";
+        Engine.Frame(() => { pico?.SetupCard(artless); command?.SetupCard(artless); });
+        Assert.Null(art.sprite);
+        Assert.Contains("nameText: Unpainted", TestHost.Screen(Grid + "/Slot_" + id));
     }
 
     [Theory]

@@ -1,6 +1,7 @@
 // J14: strikes, abilities and card effects in the combat phase; the rules under them.
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -182,6 +183,7 @@ public class CombatTests
     [InlineData("'HAS_ATTACHMENT','target':'SELF'", true, false)]
     [InlineData("'REARGUARD_COUNT_LESS_THAN_OPPONENT'", true, false)]
     [InlineData("'HAND_SIZE_COMPARISON','operator':'LESS_THAN_OPPONENT'", true, false)]
+    [InlineData("'COMPARISON_DECK_SIZE','operator':'LESS_THAN_PLAYER'", true, false)]
     [InlineData("'ELEMENT_MATCH','element':'Pyro','target':'SELF'", true, false)]
     [InlineData("'TARGET_IS_STAGE','stage':'Origin','target':'SELF'", true, false)]
     [InlineData("'CHANCE_D6','parameters':{'successOn':[1,2,3,4,5,6]}", true, true)]
@@ -189,7 +191,7 @@ public class CombatTests
     public void ConditionsAreJudgedFromTheSourcesSide(string condition, bool forPlayer, bool forOpponent)
     {
         Boot();
-        var cards = Build("PV=SE-001,SE-024,SE-020 PR1=SE-004 OV=SE-005,SE-025 OR1=SE-008 OR2=SE-006 PH=SE-024 OH=SE-024,SE-025,SE-026");
+        var cards = Build("PV=SE-001,SE-024,SE-020 PR1=SE-004 OV=SE-005,SE-025 OR1=SE-008 OR2=SE-006 PH=SE-024 OH=SE-024,SE-025,SE-026 PD=SE-024");
         Engine.Frame(() => cards["OV"].ApplyStatus("SCORCHED"));
         bool Met(bool isPlayer) => ConditionEvaluator.Evaluate(JObject.Parse("{'type':" + condition + "}"), cards[isPlayer ? "PV" : "OV"], isPlayer);
         Assert.Equal((forPlayer, forOpponent), (Met(true), Met(false)));
@@ -230,6 +232,16 @@ public class CombatTests
         Run(which switch { "s1" => data.s1Logic, "s2" => data.s2Logic, "ability" => data.abilityLogic, _ => data.commandLogic }, cards[command ? "PLAY" : "PV"], answer == "" ? new string[0] : new[] { answer });
         Shows(expected);
         TestHost.NoExceptions();
+    }
+
+    // A discard from the player's hand that names no chooser drops at random
+    [Fact]
+    public void ADiscardWithNoChooserStillDiscards()
+    {
+        Boot();
+        var cards = Build("PV=SE-001 PH=SE-024,SE-011");
+        Run(JsonConvert.DeserializeObject<List<LogicStep>>("[{'action':'DISCARD_FROM_HAND','target':'PLAYER','amount':1}]"), cards["PV"]);
+        Shows("PH 1; PD 60; PX 1");
     }
 
     [Fact]

@@ -104,8 +104,8 @@ public static class ConditionEvaluator
                 return false;
 
             case "COMPARISON_DECK_SIZE":
-                int pDeckCount = CountRealCardsInZone(GameController.Instance.playerDeckZone);
-                int oDeckCount = CountRealCardsInZone(GameController.Instance.opponentDeckZone);
+                int pDeckCount = CountRealCardsInZone(isPlayer ? GameController.Instance.playerDeckZone : GameController.Instance.opponentDeckZone);
+                int oDeckCount = CountRealCardsInZone(isPlayer ? GameController.Instance.opponentDeckZone : GameController.Instance.playerDeckZone);
                 string dOp = conditionData.Value<string>("operator")?.ToUpper();
                 
                 if (dOp == "LESS_THAN_PLAYER") return oDeckCount < pDeckCount;

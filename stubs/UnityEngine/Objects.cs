@@ -86,11 +86,16 @@ namespace UnityEngine
         public bool activeSelf => isActiveSelf;
         public bool activeInHierarchy => isActiveSelf && (rect.parentTransform == null || rect.parentTransform.go.activeInHierarchy);
 
+        // The objects whose SetActive is sending its messages: as in Unity, no object moves into or out of them meanwhile
+        internal static readonly List<GameObject> activating = new List<GameObject>();
+
         public void SetActive(bool value)
         {
             if (isActiveSelf == value) return;
             isActiveSelf = value;
+            activating.Add(this);
             Engine.RefreshActivity(this);
+            activating.Remove(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -244,6 +249,11 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
+            if (GameObject.activating.Any(a => (parentTransform != null && parentTransform.IsChildOf(a.rect)) || (newParent != null && newParent.IsChildOf(a.rect))))
+            {
+                Debug.LogError($"Cannot move '{go.name}' while its parent is being activated or deactivated.");
+                return;
+            }
             Vector3 world = position;
             if (parentTransform != null) parentTransform.children.Remove(this);
             parentTransform = newParent;

@@ -106,7 +106,7 @@ public class AuthManager : MonoBehaviour
             {
                 Debug.LogError("Firebase could not initialize: " + task.Result);
             }
-        });
+        }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext()); // Unity's API only runs on the main thread
     }
 
     private void AuthStateChanged(object sender, System.EventArgs eventArgs)

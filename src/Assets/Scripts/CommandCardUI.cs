@@ -17,6 +17,7 @@ public class CommandCardUI : MonoBehaviour
     public Image cardArtImage;
     public TextMeshProUGUI flavorText;
     private AsyncOperationHandle<Sprite> artLoadHandle;
+    private int artRequest; // Counts art requests: a lookup or load for an older one is dropped
 
     [Header("Text Zone")]
     public TextMeshProUGUI effectText;
@@ -95,7 +96,9 @@ public class CommandCardUI : MonoBehaviour
             if (artLoadHandle.IsValid())
             {
                 Addressables.Release(artLoadHandle);
+                cardArtImage.sprite = null;
             }
+            int request = ++artRequest;
 
             string primaryAddress = $"Assets/Images/CardArt/CardArt-{card.setCode}{card.cardNumber:D3}-{card.name}.png";
             string sanitizedName = System.Text.RegularExpressions.Regex.Replace(card.name, @"[^a-zA-Z0-9\-\.]", "");
@@ -104,7 +107,7 @@ public class CommandCardUI : MonoBehaviour
             Addressables.LoadResourceLocationsAsync(primaryAddress).Completed += (AsyncOperationHandle<System.Collections.Generic.IList<UnityEngine.ResourceManagement.ResourceLocations.IResourceLocation>> handle) => {
                 if (handle.Result.Count > 0)
                 {
-                    PerformArtLoad(primaryAddress, onArtLoaded);
+                    PerformArtLoad(primaryAddress, onArtLoaded, request);
                 }
                 else
                 {
@@ -112,7 +115,7 @@ public class CommandCardUI : MonoBehaviour
                     fallbackHandle.Completed += (AsyncOperationHandle<System.Collections.Generic.IList<UnityEngine.ResourceManagement.ResourceLocations.IResourceLocation>> fHandle) => {
                         if (fHandle.Result.Count > 0)
                         {
-                            PerformArtLoad(fallbackAddress, onArtLoaded);
+                            PerformArtLoad(fallbackAddress, onArtLoaded, request);
                         }
                         else
                         {
@@ -150,11 +153,14 @@ public class CommandCardUI : MonoBehaviour
         return Color.white;
     }
 
-    private void PerformArtLoad(string address, System.Action onArtLoaded)
+    private void PerformArtLoad(string address, System.Action onArtLoaded, int request)
     {
+        // The widget was destroyed or set up for another card while the lookup ran
+        if (this == null || request != artRequest) return;
+
         artLoadHandle = Addressables.LoadAssetAsync<Sprite>(address);
         artLoadHandle.Completed += (AsyncOperationHandle<Sprite> loadHandle) => {
-            if (loadHandle.Status == AsyncOperationStatus.Succeeded && cardArtImage != null)
+            if (loadHandle.Status == AsyncOperationStatus.Succeeded && cardArtImage != null && request == artRequest)
             {
                 cardArtImage.sprite = loadHandle.Result;
             }

@@ -200,12 +200,14 @@ public class DeckManager : MonoBehaviour
         colReq.SetRequestHeader("Authorization", "Bearer " + token); 
         yield return colReq.SendWebRequest();
         if (colReq.result == UnityWebRequest.Result.Success) ParseCollectionResponse(colReq.downloadHandler.text);
+        colReq.Dispose();
 
         // Fetch Decks
         UnityWebRequest deckReq = UnityWebRequest.Get("https://api.cardgame.example/api/get-decks");
         deckReq.SetRequestHeader("Authorization", "Bearer " + token);
         yield return deckReq.SendWebRequest();
         if (deckReq.result == UnityWebRequest.Result.Success) ParseDecksResponse(deckReq.downloadHandler.text);
+        deckReq.Dispose();
 
         PopulateHubUI();
     }

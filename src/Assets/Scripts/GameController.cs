@@ -128,7 +128,7 @@ public class GameController : MonoBehaviour
                     {
                         Task<string> tokenTask = AuthManager.Instance.user.TokenAsync(false);
                         yield return new WaitUntil(() => tokenTask.IsCompleted);
-                        string token = tokenTask.Result;
+                        string token = tokenTask.IsCompletedSuccessfully ? tokenTask.Result : ""; // No token: the request fails and the local deck is used
 
                         string apiUrl = API_BASE_URL + "/get-decks";
 

@@ -302,7 +302,7 @@ public class LogicInterpreter : MonoBehaviour
                             }
                         }
                     }
-                    else if (actionChoiceBy == "RANDOM" || !discardForPlayer)
+                    else
                     {
                         // --- RANDOM DROP LOGIC ---
                         List<Transform> availableCards = new List<Transform>();

@@ -26,6 +26,7 @@ public class CardUI : MonoBehaviour
     [Header("Card Art")]
     public Image cardArtImage;
     private AsyncOperationHandle<Sprite> artLoadHandle;
+    private int artRequest; // Counts art requests: a lookup or load for an older one is dropped
 
     [Header("Ability Block")]
     public GameObject abilityBlock;
@@ -148,8 +149,13 @@ public class CardUI : MonoBehaviour
         // 2. Load Card Art via Addressables
         if (cardArtImage != null)
         {
-            // Safely clean up memory if a previous card loaded an image
-            if (artLoadHandle.IsValid()) Addressables.Release(artLoadHandle);
+            // Safely clean up memory if a previous card loaded an image (its sprite goes with it)
+            if (artLoadHandle.IsValid())
+            {
+                Addressables.Release(artLoadHandle);
+                cardArtImage.sprite = null;
+            }
+            int request = ++artRequest;
 
             // Build both formats
             string primaryAddress = $"Assets/Images/CardArt/CardArt-{card.setCode}{card.cardNumber:D3}-{card.name}.png";
@@ -162,7 +168,7 @@ public class CardUI : MonoBehaviour
             {
                 if (handle.Result.Count > 0)
                 {
-                    PerformArtLoad(primaryAddress, onArtLoaded);
+                    PerformArtLoad(primaryAddress, onArtLoaded, request);
                 }
                 else
                 {
@@ -171,7 +177,7 @@ public class CardUI : MonoBehaviour
                     {
                         if (fHandle.Result.Count > 0)
                         {
-                            PerformArtLoad(fallbackAddress, onArtLoaded);
+                            PerformArtLoad(fallbackAddress, onArtLoaded, request);
                         }
                         else
                         {
@@ -374,13 +380,16 @@ public class CardUI : MonoBehaviour
         }
     }
 
-    void PerformArtLoad(string address, Action onArtLoaded)
+    void PerformArtLoad(string address, Action onArtLoaded, int request)
     {
+        // The view was destroyed or set up for another card while the lookup ran
+        if (this == null || request != artRequest) return;
+
         artLoadHandle = Addressables.LoadAssetAsync<Sprite>(address);
 
         artLoadHandle.Completed += (loadHandle) =>
         {
-            if (loadHandle.Status == AsyncOperationStatus.Succeeded && cardArtImage != null)
+            if (loadHandle.Status == AsyncOperationStatus.Succeeded && cardArtImage != null && request == artRequest)
             {
                 cardArtImage.sprite = loadHandle.Result;
             }

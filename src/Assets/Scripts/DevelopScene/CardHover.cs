@@ -207,6 +207,13 @@ public class CardHover : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
 
     void OnDisable()
     {
+        // A card being deactivated can't take its visual back yet: the dummy returns it on its next frame
+        if (hoverDummy != null)
+        {
+            hoverDummy.GetComponent<HoverDummyProxy>().returningVisual = activeCardVisual;
+            hoverDummy = null;
+            activeCardVisual = null;
+        }
         ResetHover();
     }
 
@@ -252,6 +259,14 @@ public class HoverDummyProxy : MonoBehaviour, IPointerExitHandler, IPointerClick
 {
     public CardHover master;
     public Button wrapperButton;
+    public Transform returningVisual;
+
+    void Update()
+    {
+        if (returningVisual == null) return;
+        if (master != null) returningVisual.SetParent(master.transform, false);
+        Destroy(gameObject);
+    }
 
     public void OnPointerExit(PointerEventData eventData)
     {
@@ -271,7 +286,7 @@ public class HoverDummyProxy : MonoBehaviour, IPointerExitHandler, IPointerClick
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        if (wrapperButton != null)
+        if (wrapperButton != null && wrapperButton.IsInteractable())
         {
             wrapperButton.onClick.Invoke();
         }

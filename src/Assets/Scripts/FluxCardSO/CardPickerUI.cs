@@ -43,6 +43,7 @@ public class CardPickerManager : MonoBehaviour
 
     private List<BoardCard> selectedCards = new List<BoardCard>();
     private int maxPicks;
+    private string currentPromptMessage;
     private Action<List<BoardCard>> onConfirmCallback;
 
     // Dictionary to keep track of which wrapper belongs to which card
@@ -80,6 +81,7 @@ public class CardPickerManager : MonoBehaviour
     public void ShowPicker(List<BoardCard> availableCards, int amountToPick, string promptMessage, Action<List<BoardCard>> onComplete)
     {
         maxPicks = amountToPick;
+        currentPromptMessage = promptMessage;
         selectedCards.Clear();
         wrapperToCardMap.Clear();
         wrapperToOverlayMap.Clear();
@@ -169,7 +171,7 @@ public class CardPickerManager : MonoBehaviour
             if (overlayImg != null) overlayImg.color = new Color(0, 1f, 0, 0.35f); // Subtle Green Tint
         }
 
-        pickerText.text = $"Select up to {maxPicks} cards. ({selectedCards.Count}/{maxPicks})";
+        pickerText.text = $"{currentPromptMessage} ({selectedCards.Count}/{maxPicks})";
         confirmButton.interactable = selectedCards.Count > 0;
     }
 

@@ -55,6 +55,7 @@ public class AuthUI : MonoBehaviour
 
     private bool isProcessing = false;
     private bool startNameGeneration = false;
+    private bool emailSent = false;
     
     private void Start()
     {
@@ -140,7 +141,7 @@ public class AuthUI : MonoBehaviour
             }
             if (pendingState == UIState.ChooseDisplayName && emailSentText != null)
             {
-                emailSentText.text = "We've sent an email to: " + currentEmail;
+                emailSentText.text = (emailSent ? "We've sent an email to: " : "We couldn't send an email to: ") + currentEmail;
             }
             
             SwitchState(pendingState);
@@ -417,9 +418,11 @@ public class AuthUI : MonoBehaviour
                 return;
             }
 
-            task.Result.User.SendEmailVerificationAsync();
-
-            startNameGeneration = true;
+            task.Result.User.SendEmailVerificationAsync().ContinueWith(sendTask =>
+            {
+                emailSent = !sendTask.IsFaulted && !sendTask.IsCanceled;
+                startNameGeneration = true;
+            });
         });
     }
 
@@ -429,6 +432,7 @@ public class AuthUI : MonoBehaviour
         baseName = Regex.Replace(baseName, "[^a-zA-Z0-9]", "");
         
         if (baseName.Length < 3) baseName += "123";
+        string rootName = baseName;
 
         SetStatus("Generating Display Name...");
 
@@ -443,7 +447,7 @@ public class AuthUI : MonoBehaviour
 
         while (isAvailable == false)
         {
-            baseName += UnityEngine.Random.Range(100, 999).ToString();
+            baseName = rootName + UnityEngine.Random.Range(100, 999).ToString();
             
             isAvailable = await API_IsDisplayNameAvailable(baseName);
             
