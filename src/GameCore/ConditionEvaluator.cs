@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 
@@ -28,7 +29,7 @@ public static class ConditionEvaluator
                 var successValues = (JArray)conditionData["parameters"]?["successOn"];
                 if (successValues != null)
                 {
-                    var values = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(successValues, v => (int)v));
+                    var values = successValues.Select(v => (int)v).ToList();
                     bool met = values.Contains(rollResult);
                     Debug.Log($"D6 Roll: {rollResult}. Condition Met: {met}");
                     return met;
@@ -40,7 +41,7 @@ public static class ConditionEvaluator
                 string requiredElement = conditionData.Value<string>("element")?.ToUpper();
                 string targetType = conditionData.Value<string>("target") ?? "SELF";
                 var targets = TargetResolver.ResolveTargets(targetType, sourceCard, isPlayer);
-                var target = System.Linq.Enumerable.FirstOrDefault(targets);
+                var target = targets.FirstOrDefault();
                 if (target != null && target.currentCardData != null && !string.IsNullOrEmpty(requiredElement))
                 {
                     string cardElement = target.currentCardData.element?.ToUpper();
@@ -53,14 +54,14 @@ public static class ConditionEvaluator
                 string statusType = conditionData.Value<string>("statusType") ?? conditionData.Value<string>("effect");
                 string statusTarget = conditionData.Value<string>("target") ?? "ENEMY_VANGUARD";
                 var statusTargets = TargetResolver.ResolveTargets(statusTarget, sourceCard, isPlayer);
-                var stat = System.Linq.Enumerable.FirstOrDefault(statusTargets);
-                return stat != null && !string.IsNullOrEmpty(statusType) && stat.HasStatus(statusType);
+                var statusTargetCard = statusTargets.FirstOrDefault();
+                return statusTargetCard != null && !string.IsNullOrEmpty(statusType) && statusTargetCard.HasStatus(statusType);
 
             case "TARGET_IS_STAGE":
                 string stage = conditionData.Value<string>("stage")?.ToUpper();
                 string stageTargetKey = conditionData.Value<string>("target") ?? "ENEMY_VANGUARD";
                 var stageTargets = TargetResolver.ResolveTargets(stageTargetKey, sourceCard, isPlayer);
-                var stageTarget = System.Linq.Enumerable.FirstOrDefault(stageTargets);
+                var stageTarget = stageTargets.FirstOrDefault();
                 if (stageTarget != null && stageTarget.currentCardData != null && !string.IsNullOrEmpty(stage))
                 {
                     return stageTarget.currentCardData.stage?.ToUpper() == stage;
@@ -72,7 +73,7 @@ public static class ConditionEvaluator
             case "HAS_ATTACHMENT":
                 string gearTargetKey = conditionData.Value<string>("target") ?? "SELF";
                 var gearTargets = TargetResolver.ResolveTargets(gearTargetKey, sourceCard, isPlayer);
-                var gearTarget = System.Linq.Enumerable.FirstOrDefault(gearTargets);
+                var gearTarget = gearTargets.FirstOrDefault();
                 if (gearTarget != null && gearTarget.transform.parent != null)
                 {
                     BoardZone zone = gearTarget.transform.parent.GetComponent<BoardZone>();
@@ -94,12 +95,12 @@ public static class ConditionEvaluator
                 if (op == "GREATER_THAN_OPPONENT") return playerHandCount > opponentHandCount;
                 if (op == "LESS_THAN_OPPONENT") return playerHandCount < opponentHandCount;
                 
-                int val = conditionData.Value<int?>("value") ?? -1;
-                if (val != -1 && op == "EQUALS") 
+                int requiredHandSize = conditionData.Value<int?>("value") ?? -1;
+                if (requiredHandSize != -1 && op == "EQUALS") 
                 {
                     string handTarget = conditionData.Value<string>("target");
-                    int cCount = handTarget == "ENEMY_PLAYER" ? opponentHandCount : playerHandCount;
-                    return cCount == val;
+                    int comparedHandCount = handTarget == "ENEMY_PLAYER" ? opponentHandCount : playerHandCount;
+                    return comparedHandCount == requiredHandSize;
                 }
                 return false;
 
@@ -135,7 +136,7 @@ public static class ConditionEvaluator
                     BoardZone zone = sourceCard.transform.parent.GetComponent<BoardZone>();
                     if (zone != null)
                     {
-                        // Compare the enum text (e.g. "SOUL", "DROP") instead of index.
+                        // Compare the enum name (e.g. "VANGUARD", "DISCARD").
                         return zone.zoneType.ToString().ToUpper() == reqZone;
                     }
                 }

@@ -278,12 +278,12 @@ public class LogicInterpreter : MonoBehaviour
                     }
 
                     // HANDLING EXPLICIT CARD PICKER vs RANDOM
-                    bool useCardPicker = (actionChoiceBy == "PLAYER" && discardForPlayer == true);
+                    bool useCardPicker = (actionChoiceBy == "PLAYER" && discardForPlayer);
 
                     if (useCardPicker)
                     {
                         // --- EXTERNAL CARD PICKER LOGIC ---
-                        System.Collections.Generic.List<BoardCard> chosenCards = new System.Collections.Generic.List<BoardCard>();
+                        List<BoardCard> chosenCards = new List<BoardCard>();
                         
                         // Ensure zone has cards before trying to pick
                         if (TargetingPromptManager.Instance != null && handZone.transform.childCount > 0)
@@ -444,16 +444,16 @@ public class LogicInterpreter : MonoBehaviour
                 
                 if (searchDestination == "ATTACHED")
                 {
-                    BoardZone vZone = sourceCard.transform.parent?.GetComponent<BoardZone>();
-                    if (vZone != null)
+                    BoardZone sourceCardZone = sourceCard.transform.parent?.GetComponent<BoardZone>();
+                    if (sourceCardZone != null)
                     {
                         foreach (var chosen in chosenDeckCards)
                         {
                             DraggableCard drag = chosen.GetComponent<DraggableCard>();
                             if (drag != null) 
                             {
-                                drag.transform.SetParent(vZone.transform, true);
-                                drag.AnimateToZone(vZone, 0.4f, true); 
+                                drag.transform.SetParent(sourceCardZone.transform, true);
+                                drag.AnimateToZone(sourceCardZone, 0.4f, true); 
                             }
                             sourceCard.AttachCard(chosen);
                             StartCoroutine(TuckAttachmentRoutine(chosen, sourceCard));
@@ -557,16 +557,16 @@ public class LogicInterpreter : MonoBehaviour
                 string discardDestination = step.parameters?["destination"]?.ToString().ToUpper();
                 if (discardDestination == "ATTACHED")
                 {
-                    BoardZone vZone = sourceCard.transform.parent?.GetComponent<BoardZone>();
-                    if (vZone != null)
+                    BoardZone sourceCardZone = sourceCard.transform.parent?.GetComponent<BoardZone>();
+                    if (sourceCardZone != null)
                     {
                         foreach (var chosen in chosenDiscardCards)
                         {
                             DraggableCard drag = chosen.GetComponent<DraggableCard>();
                             if (drag != null) 
                             {
-                                drag.transform.SetParent(vZone.transform, true);
-                                drag.AnimateToZone(vZone, 0.4f, true); 
+                                drag.transform.SetParent(sourceCardZone.transform, true);
+                                drag.AnimateToZone(sourceCardZone, 0.4f, true); 
                             }
                             sourceCard.AttachCard(chosen);
                             StartCoroutine(TuckAttachmentRoutine(chosen, sourceCard));
@@ -649,11 +649,11 @@ public class LogicInterpreter : MonoBehaviour
             case "BOUNCE_TO_HAND":
                 foreach (var target in targets)
                 {
-                    string bColor = target.isOpponentCard ? "#EF4444" : "#3B82F6";
-                    string bName = target.isOpponentCard ? (MatchManager.Instance != null ? MatchManager.Instance.opponentName : "Opponent") : (MatchManager.Instance != null ? MatchManager.Instance.playerName : "Player");
+                    string ownerColor = target.isOpponentCard ? "#EF4444" : "#3B82F6";
+                    string ownerName = target.isOpponentCard ? (MatchManager.Instance != null ? MatchManager.Instance.opponentName : "Opponent") : (MatchManager.Instance != null ? MatchManager.Instance.playerName : "Player");
                     
                     // Combat/Interaction Log
-                    if (CombatLogManager.Instance != null) CombatLogManager.Instance.AddLog($"<color=#F59E0B>{target.currentCardData.name}</color> is bounced back to <color={bColor}>{bName}</color>'s hand!");
+                    if (CombatLogManager.Instance != null) CombatLogManager.Instance.AddLog($"<color=#F59E0B>{target.currentCardData.name}</color> is bounced back to <color={ownerColor}>{ownerName}</color>'s hand!");
 
                     BoardZone handZone = target.isOpponentCard ? GameController.Instance.opponentHandZone : GameController.Instance.playerHandZone;
                     BoardZone sourceZone = target.transform.parent?.GetComponent<BoardZone>();
@@ -742,9 +742,9 @@ public class LogicInterpreter : MonoBehaviour
 
                     if (targetRearguard != null)
                     {
-                        string rbColor = isPlayer ? "#3B82F6" : "#EF4444";
-                        string rbName = isPlayer ? (MatchManager.Instance != null ? MatchManager.Instance.playerName : "Player") : (MatchManager.Instance != null ? MatchManager.Instance.opponentName : "Opponent");
-                        if (CombatLogManager.Instance != null) CombatLogManager.Instance.AddLog($"<color={rbColor}>{rbName}</color> forces <color=#F59E0B>{activeVanguard.currentCardData.name}</color> to switch with <color=#F59E0B>{targetRearguard.currentCardData.name}</color>!");
+                        string switcherColor = isPlayer ? "#3B82F6" : "#EF4444";
+                        string switcherName = isPlayer ? (MatchManager.Instance != null ? MatchManager.Instance.playerName : "Player") : (MatchManager.Instance != null ? MatchManager.Instance.opponentName : "Opponent");
+                        if (CombatLogManager.Instance != null) CombatLogManager.Instance.AddLog($"<color={switcherColor}>{switcherName}</color> forces <color=#F59E0B>{activeVanguard.currentCardData.name}</color> to switch with <color=#F59E0B>{targetRearguard.currentCardData.name}</color>!");
                         
                         BoardZone currentVanguardZone = vanguardZone;
                         BoardZone targetZone = targetRearguard.transform.parent?.GetComponent<BoardZone>();
@@ -787,9 +787,9 @@ public class LogicInterpreter : MonoBehaviour
                         if (CombatLogManager.Instance != null) CombatLogManager.Instance.AddLog($"<color=#F59E0B>{sourceCard.currentCardData.name}</color> switches places with <color=#F59E0B>{rearguard.currentCardData.name}</color>!");
 
                         BoardZone sourceZone = sourceCard.transform.parent?.GetComponent<BoardZone>();
-                        BoardZone target_Zone = rearguard.transform.parent?.GetComponent<BoardZone>();
+                        BoardZone rearguardZone = rearguard.transform.parent?.GetComponent<BoardZone>();
 
-                        if (sourceZone != null && target_Zone != null && sourceZone != target_Zone)
+                        if (sourceZone != null && rearguardZone != null && sourceZone != rearguardZone)
                         {
                             List<DraggableCard> sourceAttachments = new List<DraggableCard>();
                             foreach (Transform t in sourceZone.transform) {
@@ -798,15 +798,15 @@ public class LogicInterpreter : MonoBehaviour
                             }
 
                             List<DraggableCard> targetAttachments = new List<DraggableCard>();
-                            foreach (Transform t in target_Zone.transform) {
+                            foreach (Transform t in rearguardZone.transform) {
                                 DraggableCard d = t.GetComponent<DraggableCard>();
                                 if (d != null && d.gameObject != rearguard.gameObject) targetAttachments.Add(d);
                             }
 
                             DraggableCard sDrag = sourceCard.GetComponent<DraggableCard>();
-                            if (sDrag != null) sDrag.AnimateToZone(target_Zone, 0.3f);
+                            if (sDrag != null) sDrag.AnimateToZone(rearguardZone, 0.3f);
                             
-                            foreach (var att in sourceAttachments) att.AnimateToZone(target_Zone, 0.3f);
+                            foreach (var att in sourceAttachments) att.AnimateToZone(rearguardZone, 0.3f);
 
                             DraggableCard tDrag = rearguard.GetComponent<DraggableCard>();
                             if (tDrag != null) tDrag.AnimateToZone(sourceZone, 0.3f);
@@ -814,7 +814,7 @@ public class LogicInterpreter : MonoBehaviour
                             foreach (var att in targetAttachments) att.AnimateToZone(sourceZone, 0.3f);
 
                             StartCoroutine(sourceZone.SortZoneRoutine());
-                            StartCoroutine(target_Zone.SortZoneRoutine());
+                            StartCoroutine(rearguardZone.SortZoneRoutine());
                         }
                     }
                 }

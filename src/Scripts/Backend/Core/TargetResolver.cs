@@ -46,10 +46,10 @@ public static class TargetResolver
 
             case "ALL_FRIENDLY_REARGUARD":
             case "ALL_FRIENDLY_REARGUARDS":
-                BoardZone[] friendlyRa = isPlayer ? GameController.Instance.playerRearguardZones : GameController.Instance.opponentRearguardZones;
-                for (int i = 0; i < friendlyRa.Length; i++)
+                BoardZone[] friendlyRearguardZones = isPlayer ? GameController.Instance.playerRearguardZones : GameController.Instance.opponentRearguardZones;
+                for (int i = 0; i < friendlyRearguardZones.Length; i++)
                 {
-                    BoardCard card = friendlyRa[i].GetActivePico();
+                    BoardCard card = friendlyRearguardZones[i].GetActivePico();
                     if (card != null)
                     {
                         targets.Add(card);
@@ -59,10 +59,10 @@ public static class TargetResolver
 
             case "ALL_ENEMY_REARGUARD":
             case "ALL_ENEMY_REARGUARDS":
-                BoardZone[] enemyRa = isPlayer ? GameController.Instance.opponentRearguardZones : GameController.Instance.playerRearguardZones;
-                for (int i = 0; i < enemyRa.Length; i++)
+                BoardZone[] enemyRearguardZones = isPlayer ? GameController.Instance.opponentRearguardZones : GameController.Instance.playerRearguardZones;
+                for (int i = 0; i < enemyRearguardZones.Length; i++)
                 {
-                    BoardCard card = enemyRa[i].GetActivePico();
+                    BoardCard card = enemyRearguardZones[i].GetActivePico();
                     if (card != null)
                     {
                         targets.Add(card);
