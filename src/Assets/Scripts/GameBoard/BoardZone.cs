@@ -244,9 +244,9 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
                     }
                     else if (zoneType == ZoneType.Hand)
                     {
-                        // Force face-down when dropping back to Hand!
-                        bool? targetFaceDown = isOpponentZone ? false : true;
-                        draggable.AnimateToZone(this, 0.25f, targetFaceDown);
+                        // Face up in the player's hand, face down in the opponent's
+                        bool? targetFaceUp = !isOpponentZone;
+                        draggable.AnimateToZone(this, 0.25f, targetFaceUp);
                         droppedCard.turnPlayed = -1; // Exhaustion/Action Reset: Moving cards to hand resets didPlaceAction
                         
                         StartCoroutine(SortZoneRoutine());
@@ -267,17 +267,17 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
                                 DraggableCard existing = targetPico.GetComponent<DraggableCard>();
                                 if (existing != null && oldZone != null)
                                 {
-                                    bool? existingFaceDown = null;
+                                    bool? existingFaceUp = null;
                                     if (oldZone.zoneType == ZoneType.Hand)
                                     {
-                                        existingFaceDown = oldZone.isOpponentZone ? false : true;
+                                        existingFaceUp = !oldZone.isOpponentZone;
                                         targetPico.turnPlayed = -1; // Reset action counter on setup swap back to hand
                                     }
                                     else
                                     {
-                                        existingFaceDown = oldZone.isOpponentZone ? false : true;
+                                        existingFaceUp = !oldZone.isOpponentZone;
                                     }
-                                    existing.AnimateToZone(oldZone, 0.25f, existingFaceDown);
+                                    existing.AnimateToZone(oldZone, 0.25f, existingFaceUp);
                                 }
                                 draggable.AnimateToZone(this, 0.25f, targetIsSetupSide);
                                 StartCoroutine(SortZoneRoutine());
@@ -539,10 +539,10 @@ public class BoardZone : MonoBehaviour, IDropHandler, IPointerEnterHandler, IPoi
             }
             else
             {
-                Transform gp = commandCard.transform.parent;
-                if (gp != null && gp.parent != null)
+                Transform currentParent = commandCard.transform.parent;
+                if (currentParent != null && currentParent.parent != null)
                 {
-                    commandCard.transform.SetParent(gp.parent, true);
+                    commandCard.transform.SetParent(currentParent.parent, true);
                 }
             }
             commandCard.transform.SetAsLastSibling();

@@ -138,8 +138,7 @@ public class MatchManager : MonoBehaviour
 
         if (escapePanel != null)
         {
-            bool isActive = !escapePanel.activeSelf;
-            if (isActive)
+            if (!escapePanel.activeSelf)
             {
                 escapePanel.SetActive(true);
                 escapePanel.transform.SetAsLastSibling(); // Render on top
@@ -269,8 +268,8 @@ public class MatchManager : MonoBehaviour
 
         string ownerColor = defeatedIsPlayer ? "#3B82F6" : "#EF4444";
         string ownerName = defeatedIsPlayer ? playerName : opponentName;
-        string defColor = !defeatedIsPlayer ? "#3B82F6" : "#EF4444";
-        string defName = !defeatedIsPlayer ? playerName : opponentName;
+        string scorerColor = !defeatedIsPlayer ? "#3B82F6" : "#EF4444";
+        string scorerName = !defeatedIsPlayer ? playerName : opponentName;
 
         CombatLogManager.Instance?.AddLog(
             "<color=#EF4444><b>KNOCKOUT!</b></color> " +
@@ -291,7 +290,7 @@ public class MatchManager : MonoBehaviour
         }
 
         CombatLogManager.Instance?.AddLog(
-            "<color=" + defColor + ">" + defName + "</color> earned a <color=#F59E0B>Spark</color>!"
+            "<color=" + scorerColor + ">" + scorerName + "</color> earned a <color=#F59E0B>Spark</color>!"
         );
 
         // Check win condition immediately
