@@ -37,7 +37,7 @@ public class MatchTests
         (TM.currentTurn, TM.currentPhase, TM.currentTurnNumber) = (turn, TurnManager.TurnPhase.Main, number);
     }
 
-    // A card put straight into a zone, as GameController.SpawnTestCard does
+    // A card put straight into a zone, as GameController.SpawnCard does
     static BoardCard Put(string id, BoardZone zone, int turnPlayed = -1)
     {
         BoardCard card = null;

@@ -803,7 +803,7 @@ public class DeckManager : MonoBehaviour
             return;
         }
 
-        // USE LINQ: Check duplicate deck_name case-insensitively
+        // Check duplicate deck_name case-insensitively
         bool nameTaken = playerDecks.Any(d => d.deck_id != workingDeck.deck_id && d.deck_name.ToLower() == workingDeck.deck_name.ToLower());
         if (nameTaken)
         {

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Newtonsoft.Json; // 1. Import Newtonsoft for JSON parsing
+using Newtonsoft.Json; // Newtonsoft for JSON parsing
 using UnityEngine.InputSystem;
 using UnityEngine.Networking; // Required for fetching decks from the API
 using Firebase.Auth; // Required for fetching your secure token
@@ -272,7 +272,7 @@ public class GameController : MonoBehaviour
         bool isOpponent = (targetZone == opponentDeckZone);
         foreach (CardData data in deck)
         {
-            SpawnTestCard(data, targetZone, false, isOpponent);
+            SpawnCard(data, targetZone, false, isOpponent);
         }
     }
 
@@ -283,7 +283,7 @@ public class GameController : MonoBehaviour
         return CardDatabase.Instance.allCards.FirstOrDefault(c => c.id == id);
     }
 
-    private void SpawnTestCard(CardData data, BoardZone zone, bool isFaceUp, bool isOpponentCard)
+    private void SpawnCard(CardData data, BoardZone zone, bool isFaceUp, bool isOpponentCard)
     {
         if (boardCardWrapperPrefab == null || zone == null || data == null) return;
         GameObject tempWrapper = Instantiate(boardCardWrapperPrefab, zone.transform);

@@ -401,7 +401,7 @@ public class TurnManager : MonoBehaviour
                     {
                         if (step.condition != null && !ConditionEvaluator.Evaluate(step.condition, activeDomain, isPlayerTurn)) continue;
 
-                        int val = step.amount != null && step.amount.Type == JTokenType.Integer ? step.amount.Value<int>() : 0;
+                        int amount = step.amount != null && step.amount.Type == JTokenType.Integer ? step.amount.Value<int>() : 0;
 
                         List<BoardCard> prioritizedTargets = new List<BoardCard>();
                         if (step.target == "ALL_VANGUARDS")
@@ -423,9 +423,9 @@ public class TurnManager : MonoBehaviour
                             {
                                 if (target.currentDamage > 0)
                                 {
-                                    int healAmt = Mathf.Min(val, target.currentDamage);
+                                    int healAmt = Mathf.Min(amount, target.currentDamage);
                                     CombatLogManager.Instance?.AddLog($"<color=#10B981><b>DOMAIN EFFECT!</b></color> <color=#F59E0B>{activeDomain.currentCardData.name}</color> heals <color=#F59E0B>{target.currentCardData.name}</color> for <color=#10B981>{healAmt}</color>.");
-                                    target.Heal(val);
+                                    target.Heal(amount);
                                     healed = true;
                                 }
                             }
@@ -435,8 +435,8 @@ public class TurnManager : MonoBehaviour
                         {
                             foreach (var target in prioritizedTargets)
                             {
-                                CombatLogManager.Instance?.AddLog($"<color=#EF4444><b>DOMAIN EFFECT!</b></color> <color=#F59E0B>{activeDomain.currentCardData.name}</color> deals <color=#EF4444>{val} Damage</color> to <color=#F59E0B>{target.currentCardData.name}</color>.");
-                                target.TakeDamage(val);
+                                CombatLogManager.Instance?.AddLog($"<color=#EF4444><b>DOMAIN EFFECT!</b></color> <color=#F59E0B>{activeDomain.currentCardData.name}</color> deals <color=#EF4444>{amount} Damage</color> to <color=#F59E0B>{target.currentCardData.name}</color>.");
+                                target.TakeDamage(amount);
                                 if (target.currentDamage >= target.currentCardData.integrity && MatchManager.Instance != null)
                                 {
                                     yield return StartCoroutine(MatchManager.Instance.HandleKnockoutProtocol(target, target.isOpponentCard));
@@ -483,22 +483,22 @@ public class TurnManager : MonoBehaviour
                             {
                                 if (step.condition != null && !ConditionEvaluator.Evaluate(step.condition, activePico, isPlayerTurn)) continue;
 
-                                int val = step.amount != null && step.amount.Type == JTokenType.Integer ? step.amount.Value<int>() : 0;
+                                int amount = step.amount != null && step.amount.Type == JTokenType.Integer ? step.amount.Value<int>() : 0;
 
                                 if (step.action == "HEAL")
                                 {
                                     int currentDmgRemaining = activePico.currentDamage - totalHealsToZone;
                                     if (currentDmgRemaining > 0)
                                     {
-                                        int healAmt = Mathf.Min(val, currentDmgRemaining);
+                                        int healAmt = Mathf.Min(amount, currentDmgRemaining);
                                         CombatLogManager.Instance?.AddLog($"<color=#10B981><b>GEAR EFFECT!</b></color> <color=#F59E0B>{attachedGear.currentCardData.name}</color> heals <color=#F59E0B>{activePico.currentCardData.name}</color> for <color=#10B981>{healAmt}</color>.");
-                                        totalHealsToZone += val;
+                                        totalHealsToZone += amount;
                                     }
                                 }
                                 else if (step.action == "DEAL_DAMAGE")
                                 {
-                                    CombatLogManager.Instance?.AddLog($"<color=#EF4444><b>GEAR EFFECT!</b></color> <color=#F59E0B>{attachedGear.currentCardData.name}</color> deals <color=#EF4444>{val} Damage</color> to <color=#F59E0B>{activePico.currentCardData.name}</color>.");
-                                    totalDamageToZone += val;
+                                    CombatLogManager.Instance?.AddLog($"<color=#EF4444><b>GEAR EFFECT!</b></color> <color=#F59E0B>{attachedGear.currentCardData.name}</color> deals <color=#EF4444>{amount} Damage</color> to <color=#F59E0B>{activePico.currentCardData.name}</color>.");
+                                    totalDamageToZone += amount;
                                 }
                             }
                         }
