@@ -192,12 +192,8 @@ public static class AIActionGenerator
         CardData picoData = pico.currentCardData;
         string element = fluxElement.ToUpper();
 
-        int needed = 0;
+        int needed = Mathf.Max(GetSpecificCost(picoData, element, 1), GetSpecificCost(picoData, element, 2));
         int attached = 0;
-
-        needed = GetSpecificCost(picoData, element, 1);
-        int needed2 = GetSpecificCost(picoData, element, 2);
-        needed = Mathf.Max(needed, needed2);
 
         // Count how many of this specific element the Pico already has attached
         BoardZone picoZone = pico.transform.parent?.GetComponent<BoardZone>();

@@ -104,7 +104,7 @@ public class CommandCardUI : MonoBehaviour
             string sanitizedName = System.Text.RegularExpressions.Regex.Replace(card.name, @"[^a-zA-Z0-9\-\.]", "");
             string fallbackAddress = $"Assets/Images/CardArt/CardArt-{card.setCode}{card.cardNumber:D3}-{sanitizedName}.png";
 
-            Addressables.LoadResourceLocationsAsync(primaryAddress).Completed += (AsyncOperationHandle<System.Collections.Generic.IList<UnityEngine.ResourceManagement.ResourceLocations.IResourceLocation>> handle) => {
+            Addressables.LoadResourceLocationsAsync(primaryAddress).Completed += (handle) => {
                 if (handle.Result.Count > 0)
                 {
                     PerformArtLoad(primaryAddress, onArtLoaded, request);
@@ -112,7 +112,7 @@ public class CommandCardUI : MonoBehaviour
                 else
                 {
                     var fallbackHandle = Addressables.LoadResourceLocationsAsync(fallbackAddress);
-                    fallbackHandle.Completed += (AsyncOperationHandle<System.Collections.Generic.IList<UnityEngine.ResourceManagement.ResourceLocations.IResourceLocation>> fHandle) => {
+                    fallbackHandle.Completed += (fHandle) => {
                         if (fHandle.Result.Count > 0)
                         {
                             PerformArtLoad(fallbackAddress, onArtLoaded, request);
@@ -159,7 +159,7 @@ public class CommandCardUI : MonoBehaviour
         if (this == null || request != artRequest) return;
 
         artLoadHandle = Addressables.LoadAssetAsync<Sprite>(address);
-        artLoadHandle.Completed += (AsyncOperationHandle<Sprite> loadHandle) => {
+        artLoadHandle.Completed += (loadHandle) => {
             if (loadHandle.Status == AsyncOperationStatus.Succeeded && cardArtImage != null && request == artRequest)
             {
                 cardArtImage.sprite = loadHandle.Result;

@@ -24,7 +24,9 @@ public class BoardCard : MonoBehaviour, IPointerClickHandler
 
     [Header("Damage UI Elements")]
     public GameObject damagePanel;
-    public TextMeshProUGUI damageText;    [Header("Condition UI Elements")]
+    public TextMeshProUGUI damageText;
+
+    [Header("Condition UI Elements")]
     public GameObject conditionPanel;
     public TextMeshProUGUI conditionText;
     public List<string> activeStatuses = new List<string>();
@@ -337,7 +339,9 @@ public class BoardCard : MonoBehaviour, IPointerClickHandler
             damageText.text = "";
             wasDamageActive = false;
         }
-    }    private void UpdateConditionUI()
+    }
+
+    private void UpdateConditionUI()
     {
         if (conditionPanel == null || conditionText == null) return;
 

@@ -81,7 +81,7 @@ public class CardUI : MonoBehaviour
     public Button addButton;
     public Button removeButton;
 
-    [Header("Action Buttons (Pillar 4)")]
+    [Header("Action Buttons")]
     public Button abilityButton;
     public Image abilityHighlight;
     public Button strike1Button;

@@ -127,7 +127,7 @@ public class CardPickerManager : MonoBehaviour
                 fluxUi.SetupCard(dataToCopy, null);
             }
 
-            // Cleaner "Click Overlay" - No green border
+            // Click overlay, no border
             GameObject overlay = new GameObject("ClickOverlay");
             overlay.transform.SetParent(wrapper.transform, false);
             overlay.transform.SetAsLastSibling();
